@@ -57,9 +57,9 @@ namespace CheckAdmin
                 machineName = _machineName;
                 userName = _user;
                 password = _password;
-                reader = new MachineDomainObject(_machineName, true, _user, _password);
                 adminUsers = Hashtable.Synchronized(new Hashtable());
                 localAdminGroups = new List<string>();
+                reader = new MachineDomainObject(_machineName, true, _user, _password);
                 domainName = reader.Domain;
                 isMachinePDC = reader.IsDC;
                 machinePDC = reader.PDC;

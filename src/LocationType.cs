@@ -1,0 +1,8 @@
+namespace CheckAdmin
+{
+    public enum LocationType
+    {
+        localAccount,
+        domainAccount
+    }
+}

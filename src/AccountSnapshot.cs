@@ -521,12 +521,12 @@ namespace CheckAdmin
                 {
                     foreach (GroupAccount grp in this.groupsAndUsers.Groups)
                     {
-                        wr.Write(ObfuscateText(string.Format("{0};", grp.Name), true));
+                        bld.AppendFormat("{0};", grp.Name);
                         foreach (string grpName in grp.GetMemberNames())
                         {
-                            wr.Write(ObfuscateText(string.Format("{0};", grpName), true));
+                            bld.AppendFormat("{0};", grpName);
                         }
-                        wr.WriteLine("");
+                        wr.WriteLine(ObfuscateText(bld.ToString(), true));
                         bld.Length = 0;
                         wr.Flush();
                     }

@@ -87,6 +87,91 @@ namespace CheckAdmin.Tests
             Assert.Equal(new DateTime(2026, 1, 1), list[2].TimeStamp);
         }
 
+        //the event's strings as GetStringsFromTags reads them: %@01@first~01~%%@02@second~02~%...
+        static string Tags(params string[] _values)
+        {
+            string tags = "";
+            for (int i = 0; i < _values.Length; i++)
+                tags += string.Format("%@{0:00}@{1}~{0:00}~%", i + 1, _values[i]);
+            return tags;
+        }
+
+        [Fact]
+        public void EventsAddAndRemoveMembersAndTheChangeIsSaved()
+        {
+            AccountSnapshot snapshot = Snapshot("PC5", pc1);
+            Assert.True(snapshot.ProcessEvent(4732, Tags("-", "carol", "Administrators", "PC5"), DateTime.Now));
+            Assert.True(snapshot.IsSnapshotChanged);
+            Assert.True(snapshot.IsAdmin("CAROL"));
+            Assert.True(snapshot.IsAdmin("ALICE"));
+            Assert.True(snapshot.IsAdmin("BOB"));
+            snapshot.ProcessEvent(636, Tags("-", "dave", "Helpdesk", "PC5"), DateTime.Now);
+            Assert.True(snapshot.IsAdmin("DAVE"));
+            snapshot.ProcessEvent(4733, Tags("-", "alice", "Administrators", "PC5"), DateTime.Now);
+            Assert.False(snapshot.IsAdmin("ALICE"));
+            snapshot.ProcessEvent(4732, "", DateTime.Now);
+            Assert.True(snapshot.IsAdmin("CAROL"));
+            Assert.False(snapshot.IsAdmin("ALICE"));
+
+            Assert.True(snapshot.SaveToDisk(null));
+            Assert.False(snapshot.IsSnapshotChanged);
+            AccountSnapshot loaded = new AccountSnapshot { MachineName = "PC5" };
+            Assert.True(loaded.LoadSnapshotFromDisk(null, true, true));
+            Assert.True(loaded.IsAdmin("DAVE"));
+            Assert.False(loaded.IsAdmin("ALICE"));
+            loaded.ProcessEvent(4733, Tags("-", "dave", "Helpdesk", "PC5"), DateTime.Now);
+            Assert.False(loaded.IsAdmin("DAVE"));
+            Assert.True(loaded.IsAdmin("BOB"));
+        }
+
+        [Fact]
+        public void EventsCreateAndDeleteGroupsAndDeleteUsers()
+        {
+            AccountSnapshot snapshot = Snapshot("PC6", pc1);
+            snapshot.ProcessEvent(4731, Tags("Ops", "PC6"), DateTime.Now);
+            snapshot.ProcessEvent(4732, Tags("-", "Ops", "Administrators", "PC6"), DateTime.Now);
+            snapshot.ProcessEvent(4732, Tags("-", "erin", "Ops", "PC6"), DateTime.Now);
+            Assert.True(snapshot.IsAdmin("ERIN"));
+            Assert.False(snapshot.IsAdmin("OPS"));
+            Assert.True(snapshot.IsAdmin("BOB"));
+            Assert.True(snapshot.IsAdmin("ALICE"));
+            snapshot.ProcessEvent(4734, Tags("Helpdesk", "PC6"), DateTime.Now);
+            Assert.False(snapshot.IsAdmin("BOB"));
+            Assert.False(snapshot.IsAdmin("HELPDESK"));
+            snapshot.ProcessEvent(4726, Tags("alice", "PC6"), DateTime.Now);
+            Assert.False(snapshot.IsAdmin("ALICE"));
+            Assert.True(snapshot.IsSnapshotChanged);
+
+            snapshot.SaveToDisk(null);
+            AccountSnapshot loaded = new AccountSnapshot { MachineName = "PC6" };
+            loaded.LoadSnapshotFromDisk(null, true, true);
+            Assert.True(loaded.IsAdmin("ERIN"));
+            Assert.False(loaded.IsAdmin("BOB"));
+            Assert.False(loaded.IsAdmin("ALICE"));
+        }
+
+        [Fact]
+        public void DomainControllerEventsChangeItsAdmins()
+        {
+            AccountSnapshot snapshot = Snapshot("DC1", dc1);
+            snapshot.ProcessEvent(4728, Tags("-", "mlee", "Tier1", "CORP"), DateTime.Now);
+            Assert.True(snapshot.IsAdmin("CORP\\MLEE"));
+            snapshot.ProcessEvent(4729, Tags("-", "jsmith", "Domain Admins", "CORP"), DateTime.Now);
+            Assert.False(snapshot.IsAdmin("CORP\\JSMITH"));
+            Assert.True(snapshot.IsAdmin("CORP\\KDOE"));
+        }
+
+        [Fact]
+        public void DomainUsersOfAMachinesAdminGroupsAreFound()
+        {
+            AccountSnapshot machine = Snapshot("PC7", "CORP;DC1;False", "Administrators", "Administrators;alice;CORP\\Helpdesk Admins", "CORP\\Helpdesk Admins");
+            AccountSnapshot domain = Snapshot("DC1", "CORP;DC1;True", "Administrators", "Administrators;Domain Admins", "Domain Admins;kdoe", "Helpdesk Admins;jsmith;Tier2", "Tier2;mlee");
+            AccountSnapshot admins = domain.GetSnapshotFromGroups(machine.DomainGroupsWhichAreLocalAdmins);
+            Assert.True(admins.IsAdmin("CORP\\JSMITH"));
+            Assert.True(admins.IsAdmin("CORP\\MLEE"));
+            Assert.False(admins.IsAdmin("CORP\\KDOE"));
+        }
+
         [Fact]
         public void MachineWithoutFileHasNoAdmins()
         {

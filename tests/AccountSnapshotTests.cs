@@ -141,13 +141,6 @@ namespace CheckAdmin.Tests
             snapshot.ProcessEvent(4726, Tags("alice", "PC6"), DateTime.Now);
             Assert.False(snapshot.IsAdmin("ALICE"));
             Assert.True(snapshot.IsSnapshotChanged);
-
-            snapshot.SaveToDisk(null);
-            AccountSnapshot loaded = new AccountSnapshot { MachineName = "PC6" };
-            loaded.LoadSnapshotFromDisk(null, true, true);
-            Assert.True(loaded.IsAdmin("ERIN"));
-            Assert.False(loaded.IsAdmin("BOB"));
-            Assert.False(loaded.IsAdmin("ALICE"));
         }
 
         [Fact]

@@ -59,22 +59,22 @@ namespace CheckAdmin
                 password = _password;
                 adminUsers = Hashtable.Synchronized(new Hashtable());
                 localAdminGroups = new List<string>();
-                reader = new MachineDomainObject(_machineName, true, _user, _password);
-                domainName = reader.Domain;
-                isMachinePDC = reader.IsDC;
-                machinePDC = reader.PDC;
                 if (string.IsNullOrEmpty(snapshotFolder))
                     snapshotFolder = Config.DataFolder_OperationalEVTScanData;
                 if (ProcessorID.Length == 0)
                 {
                     GetProcessorID();
                 }
+                reader = new MachineDomainObject(_machineName, true, _user, _password);
+                domainName = reader.Domain;
+                isMachinePDC = reader.IsDC;
+                machinePDC = reader.PDC;
+                LANDETROLog.LogInfo("Snapshot for machine {0} initialized", machineName);
             }
             catch (Exception ex)
             {
                 LANDETROLog.LogError("ERROR: unexpected error building snapshot for machine {0}, error {1}", machineName, ex.Message);
             }
-            LANDETROLog.LogInfo("Snapshot for machine {0} initialized", machineName);
         }
         public string UserName { get { return userName; } set { userName = value; if (reader != null) reader.UserName = userName; } }
         public string Password { get { return password; } set { password = value; if (reader != null) reader.Password = password; } }
@@ -180,6 +180,7 @@ namespace CheckAdmin
                 return;
             }
             List<string> lstMembers = gr.GetMemberNames();
+            _processedGroups[_groupName] = null;
             LANDETROLog.LogInfo("1.1");
 
             foreach (string member in lstMembers)
@@ -210,7 +211,6 @@ namespace CheckAdmin
                     LANDETROLog.LogInfo("Set admin for local machine {0}: {1}", machineName, member);
                 }
             }
-            _processedGroups[_groupName] = null;
             LANDETROLog.LogInfo("1.1.7");
         }
         protected void RefreshSnapshot()
@@ -270,7 +270,7 @@ namespace CheckAdmin
                     accSnap.localAdminGroups.Add(grpName);
                 }
                 accSnap.RefreshSnapshot();
-                this.RemoveFullInfoUsersFromSnapshot();
+                accSnap.RemoveFullInfoUsersFromSnapshot();
                 LANDETROLog.LogInfo("Groups snapshot for machine {0} completed with {1} admin groups", machineName, localAdminGroups.Count);
             }
             catch (Exception ex)
@@ -317,6 +317,9 @@ namespace CheckAdmin
         {
             string remaining = line;
             string[] fields = remaining.Split(new char[] { ';' });
+            localAdminGroups.Clear();
+            if (domainGroupsWhichAreLocalAdmins != null)
+                domainGroupsWhichAreLocalAdmins.Clear();
             foreach (string s in fields)
             {
                 if (!string.IsNullOrEmpty(s))
@@ -409,7 +412,7 @@ namespace CheckAdmin
         }
 
         public bool LoadSnapshotFromDisk(string _fileName, bool _loadFullSnapshot, bool _overrideExistingMemberData)
-        {//will never override an existing machine name, member list, admin users list or admin group
+        {//will never override an existing machine name or member list unless asked to; the admin users and admin groups are replaced
             //also we may create an admin snapshot from disk
             //we'll override the admin group list and then create admin users
             LANDETROLog.LogInfo("Loading {2} snapshot {0} from disk for {1}", _fileName, machineName, (_loadFullSnapshot ? "Full" : "Admin"));
@@ -551,7 +554,12 @@ namespace CheckAdmin
             try
             {
                 if (reader == null)
+                {
                     reader = new MachineDomainObject(machineName, true, null, null);
+                    domainName = reader.Domain;
+                    isMachinePDC = reader.IsDC;
+                    machinePDC = reader.PDC;
+                }
                 //this should return ALL users and groups 
                 Hashtable allGroups = new Hashtable();
                 if (reader.IsDC)
@@ -566,7 +574,7 @@ namespace CheckAdmin
                 foreach (string grpName in allGroups.Keys)
                 {
                     GroupAccount grpAcc = new GroupAccount(grpName, "", LocationType.domainAccount);
-                    hashStr = grpName;
+                    hashStr += grpName;
                     groupsAndUsers.AddGroupAccount(grpAcc);
                     List<string> users = (List<string>)allGroups[grpName];
                     foreach (string u in users)
@@ -645,6 +653,7 @@ namespace CheckAdmin
             groupsAndUsers.RemoveUserAccount(_accountName);
             adminUsers.Remove(_accountName);
             LANDETROLog.LogInfo("Removed user {1} on machine {0}..", machineName, _accountName);
+            this.RefreshSnapshot();
             this.isSnapshotChanged = true;
         }
         /// <summary>
@@ -670,6 +679,7 @@ namespace CheckAdmin
             AccountSnapshot acc = new AccountSnapshot(timestamp);
             acc.adminUsers = Hashtable.Synchronized(new Hashtable());
             acc.localAdminGroups = new List<string>();
+            acc.machineName = machineName;
             acc.machinePDC = machinePDC;
             acc.domainName = domainName;
             acc.isMachinePDC = isMachinePDC;

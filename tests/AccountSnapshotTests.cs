@@ -38,6 +38,7 @@ namespace CheckAdmin.Tests
             Assert.True(snapshot.IsAdmin("BOB"));
             Assert.False(snapshot.IsAdmin("DAVE"));
             Assert.Equal(new List<string> { "CORP\\DOMAIN ADMINS" }, snapshot.DomainGroupsWhichAreLocalAdmins);
+            Assert.True(Snapshot("PC8", "CORP;DC1;False", "Administrators", "Administrators;Ops", "Ops;erin;Administrators").IsAdmin("ERIN"));
         }
 
         [Fact]
@@ -129,6 +130,7 @@ namespace CheckAdmin.Tests
         {
             AccountSnapshot snapshot = Snapshot("PC6", pc1);
             snapshot.ProcessEvent(4731, Tags("Ops", "PC6"), DateTime.Now);
+            Assert.Equal(new List<string> { "CORP\\DOMAIN ADMINS" }, snapshot.DomainGroupsWhichAreLocalAdmins);
             snapshot.ProcessEvent(4732, Tags("-", "Ops", "Administrators", "PC6"), DateTime.Now);
             snapshot.ProcessEvent(4732, Tags("-", "erin", "Ops", "PC6"), DateTime.Now);
             Assert.True(snapshot.IsAdmin("ERIN"));
@@ -152,6 +154,8 @@ namespace CheckAdmin.Tests
             snapshot.ProcessEvent(4729, Tags("-", "jsmith", "Domain Admins", "CORP"), DateTime.Now);
             Assert.False(snapshot.IsAdmin("CORP\\JSMITH"));
             Assert.True(snapshot.IsAdmin("CORP\\KDOE"));
+            snapshot.ProcessEvent(4726, Tags("kdoe", "CORP"), DateTime.Now);
+            Assert.False(snapshot.IsAdmin("CORP\\KDOE"));
         }
 
         [Fact]
@@ -163,14 +167,21 @@ namespace CheckAdmin.Tests
             Assert.True(admins.IsAdmin("CORP\\JSMITH"));
             Assert.True(admins.IsAdmin("CORP\\MLEE"));
             Assert.False(admins.IsAdmin("CORP\\KDOE"));
+            Assert.True(machine.GetSnapshotFromGroups(new List<string> { "ADMINISTRATORS" }).IsAdmin("ALICE"));
         }
 
         [Fact]
-        public void MachineWithoutFileHasNoAdmins()
+        public void MachineWithoutFileHasNoAdminsUntilItCanBeRead()
         {
+            AccountSnapshot.ProcessorID = "";//as in a process's first snapshot
             AccountSnapshot snapshot = new AccountSnapshot("NOPE", "u", "p");
             snapshot.LoadSnapshotFromMachine();
             Assert.False(snapshot.IsAdmin("ALICE"));
+            File.WriteAllLines(Path.Combine(folder, "NOPE.txt"), dc1);
+            snapshot.LoadSnapshotFromMachine();
+            snapshot.ProcessEvent(4728, Tags("-", "mlee", "Tier1", "CORP"), DateTime.Now);
+            Assert.True(snapshot.IsAdmin("CORP\\MLEE"));
+            Assert.True(snapshot.IsAdmin("CORP\\JSMITH"));
         }
     }
 }

@@ -126,7 +126,6 @@ namespace CheckAdmin
         }
         public override int GetHashCode()
         {
-            int hCode = 0;
             StringBuilder buff = new StringBuilder();
             buff.AppendFormat("{0}{1}{2}", machineName, domainName, IsDomainSnapshot.ToString());
             foreach (string s in adminUsers.Keys)
@@ -134,8 +133,7 @@ namespace CheckAdmin
             foreach (string s in localAdminGroups)
                 buff.Append(s); 
             buff.Append(membersHash);
-            hCode = buff.ToString().GetHashCode();
-            return hCode;
+            return buff.ToString().GetHashCode();
         }
 
         public override bool Equals(object _otherSnapshot)
@@ -282,8 +280,7 @@ namespace CheckAdmin
         
         private bool ReadMemberLine(string line)
         {
-            string remaining = line;
-            string[] fields = remaining.Split(new char[] { ';' });
+            string[] fields = line.Split(new char[] { ';' });
             if (fields.Length != 6)
                 return false;
             try
@@ -303,8 +300,7 @@ namespace CheckAdmin
         }
         private bool ReadAdminUsersLine(string line)
         {
-            string remaining = line;
-            string[] fields = remaining.Split(new char[] { ';' });
+            string[] fields = line.Split(new char[] { ';' });
             adminUsers.Clear();
             foreach (string s in fields)
             {
@@ -315,8 +311,7 @@ namespace CheckAdmin
         }
         private bool ReadAdminGroupsLine(string line)
         {
-            string remaining = line;
-            string[] fields = remaining.Split(new char[] { ';' });
+            string[] fields = line.Split(new char[] { ';' });
             localAdminGroups.Clear();
             if (domainGroupsWhichAreLocalAdmins != null)
                 domainGroupsWhichAreLocalAdmins.Clear();
@@ -337,8 +332,7 @@ namespace CheckAdmin
         }
         private bool ReadMemersLine(string line)
         {
-            string remaining = line;
-            string[] fields = remaining.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] fields = line.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             if (fields.Length == 0)
                 return false;
 

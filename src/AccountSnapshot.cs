@@ -330,7 +330,7 @@ namespace CheckAdmin
             }
             return true;
         }
-        private bool ReadMemersLine(string line)
+        private bool ReadGroupMembersLine(string line)
         {
             string[] fields = line.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             if (fields.Length == 0)
@@ -457,7 +457,7 @@ namespace CheckAdmin
                             ReadAdminGroupsLine(line);//localAdminGroups
                             break;
                         default:
-                            ReadMemersLine(line);
+                            ReadGroupMembersLine(line);
                             //groups snapshot
                             break;
                     }

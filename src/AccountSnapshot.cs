@@ -645,7 +645,6 @@ namespace CheckAdmin
         {
             this.LoadSnapshotFromDisk(null, true, false);
             groupsAndUsers.RemoveUserAccount(_accountName);
-            adminUsers.Remove(_accountName);
             LANDETROLog.LogInfo("Removed user {1} on machine {0}..", machineName, _accountName);
             this.RefreshSnapshot();
             this.isSnapshotChanged = true;
